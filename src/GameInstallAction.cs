@@ -1,0 +1,7 @@
+namespace BelvaVik {
+internal enum GameInstallAction {
+    BaseInstall,
+    UpToDate,
+    PatchUpdate
+}
+}
