@@ -37,12 +37,19 @@ internal static class Ui {
 
     private static BlockingCollection<Action> StartUiThread() {
         BlockingCollection<Action> work = new BlockingCollection<Action>();
+        Exception failure = null;
+        ManualResetEventSlim ready = new ManualResetEventSlim();
         Thread thread = new Thread(() => {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            foreach (Action action in work.GetConsumingEnumerable()) action();
+            // Without a display this fails, and every window test fails with it at once.
+            try { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
+            catch (Exception exception) { failure = exception; }
+            ready.Set();
+            if (failure == null) foreach (Action action in work.GetConsumingEnumerable()) action();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        ready.Wait();
+        if (failure != null) throw new InvalidOperationException("No window can be opened.", failure);
         return work;
     }
 

@@ -35,19 +35,19 @@ public class MegaApiClient {
     public void Logout() { }
 
     /// <summary>
-    /// The root node comes first with no parent; each folder and file below it gets its path
-    /// relative to the root as its id.
+    /// The root node comes first with no parent and the id "/"; each folder and file below it gets
+    /// "/" and its path relative to the root as its id.
     /// </summary>
     public IEnumerable<INode> GetNodesFromLink(Uri uri) {
         string root = Environment.GetEnvironmentVariable("MEGA_SHARED_FOLDER");
         if (string.IsNullOrEmpty(root) || !Directory.Exists(root)) throw new IOException("The shared folder for " + uri + " cannot be found.");
         root = Path.GetFullPath(root);
-        List<INode> nodes = new List<INode> { new Node { Id = "", Name = Path.GetFileName(root), Type = NodeType.Root, FullPath = root } };
+        List<INode> nodes = new List<INode> { new Node { Id = "/", Name = Path.GetFileName(root), Type = NodeType.Root, FullPath = root } };
         foreach (string path in Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories)) {
             bool isFolder = Directory.Exists(path);
             nodes.Add(new Node {
-                Id = path.Substring(root.Length + 1),
-                ParentId = Path.GetDirectoryName(path).Substring(root.Length).TrimStart(Path.DirectorySeparatorChar),
+                Id = "/" + path.Substring(root.Length + 1),
+                ParentId = "/" + Path.GetDirectoryName(path).Substring(root.Length).TrimStart(Path.DirectorySeparatorChar),
                 Name = Path.GetFileName(path),
                 Type = isFolder ? NodeType.Directory : NodeType.File,
                 Size = isFolder ? 0 : new FileInfo(path).Length,
