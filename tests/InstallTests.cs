@@ -12,13 +12,13 @@ public class InstallTests {
         Ui.WaitFor(() => !Ui.Get<bool>(form, "isDownloading"));
     }
 
-    /// <summary>Runs the launcher on the folder, clicks the install button once for each round and returns the labels and dialogs.</summary>
-    private static List<string> Install(string folder, int rounds = 1) {
+    /// <summary>Runs the launcher on the folder, clicks the install button and returns the dialogs and the labels.</summary>
+    private static List<string> Install(string folder) {
         List<string> seen = new List<string>();
         Ui.Run(() => {
             LauncherForm form = Ui.Launcher(folder);
             using (Dialogs dialogs = new Dialogs()) {
-                for (int round = 0; round < rounds; round++) ClickInstall(form);
+                ClickInstall(form);
                 seen.AddRange(dialogs.Seen);
             }
             seen.Add(Ui.Get<Label>(form, "statusLabel").Text);
