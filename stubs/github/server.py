@@ -31,11 +31,13 @@ def certificates():
     run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", ca_key, "-out", ca_crt, "-days", "3650",
         "-subj", "/CN=GitHub stand-in CA", "-addext", "basicConstraints=critical,CA:TRUE",
         "-addext", "keyUsage=critical,keyCertSign,cRLSign")
+    subprocess.run(["cert-sync", "--user", ca_crt], check=True, capture_output=True)
+    # The site certificate is written last, so a run that stopped before Mono trusted the CA
+    # starts over.
     csr = os.path.join(CA_DIR, "site.csr")
     run("req", "-newkey", "rsa:2048", "-nodes", "-keyout", site_key, "-out", csr, "-subj", "/CN=" + HOSTS[0])
     run("x509", "-req", "-in", csr, "-CA", ca_crt, "-CAkey", ca_key, "-CAcreateserial", "-out", site_crt,
         "-days", "825", "-extfile", ext)
-    subprocess.run(["cert-sync", "--user", ca_crt], check=True, capture_output=True)
     return site_crt, site_key
 
 
