@@ -29,7 +29,9 @@ def certificates():
         f.write("subjectAltName=" + ",".join("DNS:" + h for h in HOSTS) + "\nextendedKeyUsage=serverAuth\n")
     run = lambda *args: subprocess.run(("openssl",) + args, check=True, capture_output=True)
     run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", ca_key, "-out", ca_crt, "-days", "3650",
-        "-subj", "/CN=GitHub stand-in CA", "-addext", "basicConstraints=critical,CA:TRUE",
+        # A subject of its own per CA: cert-sync files certificates by subject hash, and one made
+        # again under the same subject would only replace the old file without being trusted.
+        "-subj", "/CN=GitHub stand-in CA " + os.urandom(4).hex(), "-addext", "basicConstraints=critical,CA:TRUE",
         "-addext", "keyUsage=critical,keyCertSign,cRLSign")
     subprocess.run(["cert-sync", "--user", ca_crt], check=True, capture_output=True)
     # The site certificate is written last, so a run that stopped before Mono trusted the CA
