@@ -67,7 +67,7 @@ internal static class Ui {
     internal static void WaitFor(Func<bool> condition, int seconds = 60) {
         Stopwatch watch = Stopwatch.StartNew();
         while (!condition()) {
-            if (watch.Elapsed.TotalSeconds > seconds) { foreach (Form f in Application.OpenForms) File.AppendAllText("/tmp/dbg.txt", "\nform " + f.GetType().Name + " " + f.Text + " vis " + f.Visible + " modal " + f.Modal + " " + (f is LauncherForm ? Ui.Get<Label>(f, "statusLabel").Text + " | " + Ui.Get<Label>(f, "detailsLabel").Text + " busy " + Ui.Get<System.ComponentModel.BackgroundWorker>(f, "worker").IsBusy : "")); throw new TimeoutException("Waited in vain for the window."); }
+            if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Waited in vain for the window.");
             Application.DoEvents();
             Thread.Sleep(20);
         }
