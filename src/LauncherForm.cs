@@ -969,7 +969,7 @@ namespace BelvaVik
             bool existingInstallation = File.Exists(Path.Combine(request.Destination, "GrandTheftAus.exe"))
                 || File.Exists(Path.Combine(request.Destination, "update-manifest.json"))
                 || File.Exists(Path.Combine(request.Destination, "version.txt"))
-                || Directory.Exists(Path.Combine(request.Destination, "GrandTheftAus_Data"));
+                || Directory.Exists(Path.Combine(request.Destination, "GrandTheftAus_Data", "Managed"));
             GameInstallAction action = GameInstallPolicy.Plan(existingInstallation, installed, index.version);
             if (action == GameInstallAction.UpToDate) return new DownloadResult { Version = installed };
             if (action == GameInstallAction.PatchUpdate)

@@ -44,6 +44,15 @@ public class InstallTests {
     }
 
     [Fact]
+    public void FirstInstallAfterAModWasAddedStillDownloadsTheRelease() {
+        GithubStandIn.Publish(GithubStandIn.GameFolder("1"), "1.0.0");
+        string folder = NewInstallFolder();
+        Folders.Write(folder, "GrandTheftAus_Data/StreamingAssets/Mods/Cars/mod.cfg", "mod");
+        Assert.Equal("Installed v1.0.0 · ready to play", Install(folder)[0]);
+        Assert.Equal("mod", File.ReadAllText(Path.Combine(folder, "GrandTheftAus_Data/StreamingAssets/Mods/Cars/mod.cfg")));
+    }
+
+    [Fact]
     public void CheckWhenCurrentChangesNothing() {
         GithubStandIn.Publish(GithubStandIn.GameFolder("1"), "1.0.0");
         string folder = NewInstallFolder();
