@@ -355,9 +355,9 @@ namespace BelvaVik
             catch (DirectoryNotFoundException) { }
         }
 
-        private static readonly System.Text.RegularExpressions.Regex WindowsReservedName =
-            new System.Text.RegularExpressions.Regex(@"\A(CON|PRN|AUX|NUL|COM[1-9¹²³]|LPT[1-9¹²³]) *(?:\.|\z)",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        private static readonly Regex WindowsReservedName =
+            new Regex(@"\A(CON|PRN|AUX|NUL|COM[1-9¹²³]|LPT[1-9¹²³]) *(?:\.|\z)",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>
         /// Example rejections: "a//b" (empty part), ".." (trimming dots leaves ""), " x" (leading

@@ -916,7 +916,7 @@ namespace BelvaVik
                             return true;
                         }
                     }
-                    catch (System.ComponentModel.Win32Exception)
+                    catch (Win32Exception)
                     {
                     }
                     catch (InvalidOperationException)

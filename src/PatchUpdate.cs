@@ -33,7 +33,7 @@ namespace BelvaVik
                 throw new InvalidDataException("Install the full game before applying a patch.");
             using (var archive = ZipFile.OpenRead(zip))
             {
-                var entries = new System.Collections.Generic.Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
+                var entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
                 long total = 0;
                 foreach (var entry in archive.Entries)
                 {
@@ -58,7 +58,7 @@ namespace BelvaVik
                 string version; using (var sha = SHA256.Create()) using (var input = File.OpenRead(assembly)) version = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
                 if (!spec.supportedAssemblies.Contains(version, StringComparer.OrdinalIgnoreCase))
                     throw new InvalidDataException("This patch does not support the installed game version. Use a matching patch or full release.");
-                var payload = new System.Collections.Generic.Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
+                var payload = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
                 foreach (var file in spec.files)
                 {
                     if (cancelled()) throw new OperationCanceledException();
@@ -104,7 +104,7 @@ namespace BelvaVik
                     }
                 }
                 json = JsonConvert.SerializeObject(release, Formatting.Indented);
-                var content = new System.Collections.Generic.Dictionary<string, GameUpdate.Content>(StringComparer.OrdinalIgnoreCase);
+                var content = new Dictionary<string, GameUpdate.Content>(StringComparer.OrdinalIgnoreCase);
                 foreach (var file in release.Files)
                 {
                     // Content for payload files opens ZIP entries, so it is usable only while the
