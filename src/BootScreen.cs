@@ -175,14 +175,14 @@ internal sealed class BootScreen : Form {
         using (SolidBrush yellow = new SolidBrush(accent))
         using (SolidBrush black = new SolidBrush(Color.FromArgb(textAlpha, 0, 0, 0)))
         using (Font fFont = new Font("Arial", 69, FontStyle.Bold, GraphicsUnit.Pixel))
-        using (Font game = new Font("Segoe UI", 27, FontStyle.Bold, GraphicsUnit.Pixel))
+        using (Font gamesFont = new Font("Segoe UI", 27, FontStyle.Bold, GraphicsUnit.Pixel))
         using (Font title = new Font("Arial", 57, FontStyle.Bold, GraphicsUnit.Pixel))
         using (Font body = new Font("Segoe UI", 20, FontStyle.Regular, GraphicsUnit.Pixel))
         using (Font small = new Font("Segoe UI", 17, FontStyle.Regular, GraphicsUnit.Pixel)) {
             g.FillRectangle(yellow, 350, 172, 105, 105);
             g.DrawString("F", fFont, black, 363, 174);
             DrawStar(g, black, 428, 247, 17);
-            g.DrawString("GAMES", game, white, 478, 202);
+            g.DrawString("GAMES", gamesFont, white, 478, 202);
             g.DrawString("GRAND THEFT AUS 2", title, white, 345, 322);
             g.DrawString("Grand Theft Aus 2 is a work of fiction. Characters, dialogue and events are fictional.", body, white, new RectangleF(350, 432, 1220, 66));
             g.DrawString("Your progress is saved on this PC. Use Save game in the pause menu before closing. Community mods may change the game experience and can be managed through the launcher.", body, white, new RectangleF(350, 510, 1150, 110));

@@ -170,7 +170,7 @@ namespace BelvaVik
                             string stagedFile = TargetPath(Path.Combine(stage, "new"), entry.Path);
                             Directory.CreateDirectory(Path.GetDirectoryName(stagedFile));
                             using (Stream input = source[entry.Path].Open())
-                            using (FileStream output2 = new FileStream(stagedFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                            using (FileStream stagedOutput = new FileStream(stagedFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                             {
                                 byte[] buffer = new byte[1024 * 1024];
                                 long fileBytes = 0;
@@ -184,7 +184,7 @@ namespace BelvaVik
                                     if (fileBytes > entry.Size)
                                         throw new InvalidDataException("The transfer exceeded the declared file size: " + entry.Path);
 
-                                    output2.Write(buffer, 0, read);
+                                    stagedOutput.Write(buffer, 0, read);
                                     progress(processed + fileBytes, totalBytes, entry.Path);
                                 }
                             }

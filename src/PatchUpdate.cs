@@ -55,8 +55,8 @@ namespace BelvaVik
                 var assembly = GameUpdate.TargetPath(destination, "GrandTheftAus_Data/Managed/Assembly-CSharp.dll");
                 // The installed Assembly-CSharp.dll hash identifies the build. It must appear
                 // among the patch's supported hashes, compared as hex ignoring case.
-                string version; using (var sha = SHA256.Create()) using (var input = File.OpenRead(assembly)) version = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
-                if (!spec.supportedAssemblies.Contains(version, StringComparer.OrdinalIgnoreCase))
+                string assemblyHash; using (var sha = SHA256.Create()) using (var input = File.OpenRead(assembly)) assemblyHash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
+                if (!spec.supportedAssemblies.Contains(assemblyHash, StringComparer.OrdinalIgnoreCase))
                     throw new InvalidDataException("This patch does not support the installed game version. Use a matching patch or full release.");
                 var payload = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
                 foreach (var file in spec.files)
