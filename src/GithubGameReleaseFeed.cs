@@ -32,7 +32,7 @@ internal sealed class GithubGameReleasePatch {
 internal static class GithubGameReleaseFeed {
     internal const string Url = "https://raw.githubusercontent.com/sample-studio/grandtheftaus-site/main/downloads/game-release.json";
     private const long MaxIndexBytes = 1024 * 1024;
-    private const long MaxAssetBytes = 2147483647L;
+    private const long MaxAssetBytes = int.MaxValue;
 
     internal static GithubGameReleaseIndex Read(Func<bool> cancelled) {
         if (cancelled()) throw new OperationCanceledException();

@@ -708,8 +708,7 @@ namespace BelvaVik
         private string GetModsRoot()
         {
             string selected = pathBox == null ? installPath : pathBox.Text.Trim();
-            string assetsMods = Path.Combine(selected, "GrandTheftAus_Data", "StreamingAssets", "Mods");
-            return assetsMods;
+            return Path.Combine(selected, "GrandTheftAus_Data", "StreamingAssets", "Mods");
         }
 
         private void OpenModsFolder(object sender, EventArgs e)
@@ -1396,7 +1395,7 @@ namespace BelvaVik
                     {
                         if (node.Id == manifest.Id) continue;
                         string rel = RelativePath(node, gameFolder, byId).Replace('\\', '/');
-                        sources.Add(rel, new GameUpdate.Content { Size = Convert.ToInt64(node.Size), Open = () => client.Download(node) });
+                        sources.Add(rel, new GameUpdate.Content { Size = node.Size, Open = () => client.Download(node) });
                     }
                     string installed = GameUpdate.ReadInstalledVersion(request.Destination);
                     Version installedVersion, manifestVersion;
@@ -1416,7 +1415,7 @@ namespace BelvaVik
                 if (File.Exists(Path.Combine(request.Destination, "update-manifest.json")))
                     throw new InvalidDataException("This MEGA share has no Grand Theft Aus 2 update manifest. Choose the release feed for the installed game.");
 
-                totalBytes = files.Sum(n => Math.Max(0, Convert.ToInt64(n.Size)));
+                totalBytes = files.Sum(n => Math.Max(0, n.Size));
                 if (files.Count == 0) throw new InvalidOperationException("No game files were found in the MEGA folder.");
 
                 string root = Path.GetFullPath(request.Destination);
@@ -1429,7 +1428,7 @@ namespace BelvaVik
                     if (bw.CancellationPending) throw new OperationCanceledException();
                     string relative = RelativePath(file, gameFolder, byId);
                     string target = SafeTarget(root, relative);
-                    long length = Convert.ToInt64(file.Size);
+                    long length = file.Size;
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
 
                     // Without repair, a file already present with the expected size is counted as
@@ -1580,7 +1579,7 @@ namespace BelvaVik
         {
             if (patch.Size > 1024L * 1024 * 1024) throw new InvalidDataException("Patch ZIP exceeds 1 GB.");
             string zip = Path.Combine(Path.GetTempPath(), "peldelix-patch-" + Guid.NewGuid().ToString("N") + ".zip");
-            try { using (Stream input = client.Download(patch)) using (Stream output = File.Create(zip)) { byte[] buffer = new byte[1024*1024]; long done = 0; int count; while ((count = input.Read(buffer, 0, buffer.Length)) > 0) { if (bw.CancellationPending) throw new OperationCanceledException(); done += count; if (done > Convert.ToInt64(patch.Size)) throw new InvalidDataException("Patch exceeded its declared download size."); output.Write(buffer, 0, count); bw.ReportProgress(0, new ProgressInfo { Done=done, Total=Convert.ToInt64(patch.Size), File=patch.Name }); } if (done != Convert.ToInt64(patch.Size)) throw new InvalidDataException("Patch upload is incomplete. Try again once uploading finishes."); } return ApplyPatch(bw, request, zip); }
+            try { using (Stream input = client.Download(patch)) using (Stream output = File.Create(zip)) { byte[] buffer = new byte[1024*1024]; long done = 0; int count; while ((count = input.Read(buffer, 0, buffer.Length)) > 0) { if (bw.CancellationPending) throw new OperationCanceledException(); done += count; if (done > patch.Size) throw new InvalidDataException("Patch exceeded its declared download size."); output.Write(buffer, 0, count); bw.ReportProgress(0, new ProgressInfo { Done=done, Total=patch.Size, File=patch.Name }); } if (done != patch.Size) throw new InvalidDataException("Patch upload is incomplete. Try again once uploading finishes."); } return ApplyPatch(bw, request, zip); }
             finally { if (File.Exists(zip)) File.Delete(zip); }
         }
 
